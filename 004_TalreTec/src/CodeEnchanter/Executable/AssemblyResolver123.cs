@@ -1,0 +1,281 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace TalreTec.CodeEnchanter.Executable
+{
+    public static class AssemblyResolver123
+    {
+        static string ProbingPrivatePath;
+        static string MSBuildPath;
+        public static void Initialize(string probingPath, string msBuildPath)
+        {
+            ProbingPrivatePath = probingPath;
+            MSBuildPath = msBuildPath;
+        }
+
+        static string[] assemblyNames = new string[] {
+
+            "Microsoft.Extensions.Logging.Abstractions",
+            "Microsoft.Build",
+            "Microsoft.Build.Framework",
+            "Microsoft.Build.Tasks.Core",
+            "Microsoft.Build.Utilities.Core",
+            "System.Collections.Immutable",
+            "FileSystem",
+            "FileSystem.Primitives",
+            "System.Security.Cryptography.Primitives",
+            "Compression",
+            "System.Xml.XPath.XDocument",
+            "System.Threading.Thread",
+            "System.Runtime",
+            "System.Linq",
+            "System.Runtime.Extensions",
+            "System.IO",
+            "System.Runtime.InteropServices",
+            "System.Reflection",
+            "System.Security.Cryptography.Algorithms",
+            "System.Linq.Expressions",
+            "Metadata",
+            "System.Composition.AttributedModel",
+            "System.Composition.Runtime",
+            "System.Composition.TypedParts",
+            "System.Composition.Hosting",
+            "System.ValueTuple",
+            "System.Collections.Immutable",
+            "Compression",
+            "System.ValueTuple",
+            "Metadata",
+            "System.Security.Cryptography.Algorithms",
+            "System.Text.Encoding.CodePages",
+            "System.Composition.AttributedModel",
+            "System.Composition.Runtime",
+            "System.Composition.TypedParts",
+            "System.Composition.Hosting",
+            "System.Threading.Tasks.Dataflow",
+            "System.Xml.XPath.XDocument",
+        };
+
+
+
+
+
+        static void PrivateLog(string s)
+        {
+        }
+
+        static string GetPublicKeyTokenFromAssembly(Assembly assembly)
+        {
+            byte[] token = assembly.GetName().GetPublicKeyToken();
+
+            if (token == null || token.Length == 0)
+                return "None";
+
+            string PublicKeyToken = String.Empty;
+            for (int i = 0; i < token.GetLength(0); i++)
+                PublicKeyToken += String.Format("{0:x2}", token[i]);
+
+            return PublicKeyToken;
+        }
+
+        public static Assembly CurrentDomain_AssemblyResolve_ORJ(object sender, ResolveEventArgs args)
+        {
+            PrivateLog("handler1: " + args.Name);
+
+            AssemblyName assemblyName = new AssemblyName(args.Name);
+
+           
+            
+
+
+            if (!(assemblyNames.Contains(assemblyName.Name)))
+            {
+                return null;
+            }
+
+            PrivateLog("handler1.1: " + assemblyName.ToString());
+            PrivateLog("handler1.2: " + assemblyName.Version?.ToString());
+            PrivateLog("handler2: " + assemblyName.Name);
+
+
+            if (!string.IsNullOrEmpty(MSBuildPath))
+            {
+                string dllName = args.Name.Split(',')[0] + ".dll".ToLower();
+                string path = Path.Combine(MSBuildPath, dllName);
+
+                if (File.Exists(path))
+                {
+                    var ret = Assembly.LoadFrom(path);
+
+                    return ret;
+                }
+            }
+
+            if (!string.IsNullOrEmpty(ProbingPrivatePath))
+            {
+                string currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string dllName = args.Name.Split(',')[0] + ".dll".ToLower();
+                string fileName = Path.Combine(currentDirectory, ProbingPrivatePath, dllName);
+
+                if (File.Exists(fileName))
+                {
+                    var ret = Assembly.LoadFrom(fileName);
+
+                    return ret;
+                }
+            }
+
+            
+            var refrassembly = Assembly.Load(assemblyName.Name);
+            Version? newVersion = refrassembly.GetName().Version;
+            string PublicKeyToken = GetPublicKeyTokenFromAssembly(refrassembly);
+
+            assemblyName.Version = newVersion;
+            assemblyName.SetPublicKeyToken(new AssemblyName("x, PublicKeyToken=" + PublicKeyToken).GetPublicKeyToken());
+            assemblyName.CultureInfo = CultureInfo.InvariantCulture;
+            PrivateLog("handler3: " + assemblyName.Name);
+            Assembly a2 = Assembly.Load(assemblyName);
+            PrivateLog("handler4: " + a2.FullName);
+
+
+            return a2;
+            
+        }
+
+        public static Assembly CurrentDomain_AssemblyResolve_OLD(object sender, ResolveEventArgs args)
+        {
+            PrivateLog("handler1: " + args.Name);
+
+            AssemblyName assemblyName = new AssemblyName(args.Name);
+
+            PrivateLog("handler1.1: " + assemblyName.ToString());
+            PrivateLog("handler1.2: " + assemblyName.Version?.ToString());
+            PrivateLog("handler2: " + assemblyName.Name);
+
+
+            if (!string.IsNullOrEmpty(MSBuildPath))
+            {
+                string dllName = args.Name.Split(',')[0] + ".dll".ToLower();
+                string path = Path.Combine(MSBuildPath, dllName);
+
+                if (File.Exists(path))
+                {
+                    var ret = Assembly.LoadFrom(path);
+
+                    return ret;
+                }
+                path = Path.Combine(MSBuildPath, "Roslyn", dllName);
+                if (File.Exists(path))
+                {
+                    var ret = Assembly.LoadFrom(path);
+
+                    return ret;
+                }
+            }
+
+            if (!string.IsNullOrEmpty(ProbingPrivatePath))
+            {
+                string currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string dllName = args.Name.Split(',')[0] + ".dll".ToLower();
+                string fileName = Path.Combine(currentDirectory, ProbingPrivatePath, dllName);
+
+                if (File.Exists(fileName))
+                {
+                    var ret = Assembly.LoadFrom(fileName);
+
+                    return ret;
+                }
+            }
+
+
+
+
+            var refrassembly = Assembly.Load(assemblyName.Name);
+            Version? newVersion = refrassembly.GetName().Version;
+            string PublicKeyToken = GetPublicKeyTokenFromAssembly(refrassembly);
+
+            assemblyName.Version = newVersion;
+            assemblyName.SetPublicKeyToken(new AssemblyName("x, PublicKeyToken=" + PublicKeyToken).GetPublicKeyToken());
+            assemblyName.CultureInfo = CultureInfo.InvariantCulture;
+            PrivateLog("handler3: " + assemblyName.Name);
+            Assembly a2 = Assembly.Load(assemblyName);
+            PrivateLog("handler4: " + a2.FullName);
+
+
+            return a2;
+
+        }
+
+        public static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
+        {
+            PrivateLog("handler1: " + args.Name);
+
+            AssemblyName assemblyName = new AssemblyName(args.Name);
+            if (!assemblyNames.Contains(assemblyName.Name))
+            {
+                return null;
+            }
+
+            PrivateLog("handler1.1: " + assemblyName.ToString());
+            PrivateLog("handler1.2: " + assemblyName.Version?.ToString());
+            PrivateLog("handler2: " + assemblyName.Name);
+
+            try
+            {
+                if (!string.IsNullOrEmpty(MSBuildPath))
+                {
+                    string dllName = args.Name.Split(',')[0] + ".dll".ToLower();
+                    string path = Path.Combine(MSBuildPath, dllName);
+
+                    if (File.Exists(path))
+                    {
+                        var ret = Assembly.LoadFile(path);
+
+                        return ret;
+                    }
+                    path = Path.Combine(MSBuildPath, "Roslyn", dllName);
+                    if (File.Exists(path))
+                    {
+                        var ret = Assembly.LoadFile(path);
+
+                        return ret;
+                    }
+
+                }
+
+                if (!string.IsNullOrEmpty(ProbingPrivatePath))
+                {
+                    string currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                    string dllName = args.Name.Split(',')[0] + ".dll".ToLower();
+                    string fileName = Path.Combine(currentDirectory, ProbingPrivatePath, dllName);
+
+                    if (File.Exists(fileName))
+                    {
+                        var ret = Assembly.LoadFile(fileName);
+
+                        return ret;
+                    }
+                }
+
+
+
+                if (!(assemblyNames.Contains(assemblyName.Name)))
+                {
+                    return null;
+                }
+                return Assembly.Load(assemblyName.Name);
+
+
+            }
+            catch
+            {
+                return null;
+            }
+
+
+        }
+    }
+
+}

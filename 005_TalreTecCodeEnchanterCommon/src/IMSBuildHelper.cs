@@ -1,0 +1,7 @@
+namespace TalreTec.CodeEnchanter.Common
+{
+    public interface IMSBuildHelper
+    {
+        string GetMSBuildPath();
+    }
+}
