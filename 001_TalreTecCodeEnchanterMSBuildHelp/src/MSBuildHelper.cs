@@ -5,7 +5,7 @@ using TalreTec.CodeEnchanter.Common;
 
 namespace TalreTec.CodeEnchanter.MSBuildHelper
 {
-    public class MSBuildHelper:MarshalByRefObject
+    public class MSBuildHelper:MarshalByRefObject, IMSBuildHelper
     {
         public string GetMSBuildPath()
         {

@@ -12,6 +12,18 @@ namespace TalreTec.CodeEnchanter.Common
             ExtraDetail,
             Analytics,
             Document,
+
+            // Further names of the levels above, as the callers write them.
+            ERROR = Error,
+            critical = Error,
+            WARNING = Warning,
+            warning = Warning,
+            Info = Standard,
+            INFO = Standard,
+            notice = Standard,
+            Trace = Detail,
+            information = Detail,
+            Debug = ExtraDetail,
         }
         
         public delegate void OnLoggedDelegate(Level level, string message);

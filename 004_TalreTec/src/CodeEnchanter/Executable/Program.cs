@@ -1,5 +1,3 @@
-using Buildalyzer;
-using Buildalyzer.Workspaces;
 using TalreTec.CodeEnchanter.Common;
 using TalreTec.CodeEnchanter.Core;
 using Microsoft.CodeAnalysis;
@@ -465,7 +463,7 @@ namespace TalreTec.CodeEnchanter.Executable
                         {
                             PrivateLog($"case 1.2.0");
                             ELogger.Log(ELogger.Level.Trace, $"Getting solution details");
-                            solution = Enchanter.GetSolutionDetails(workspace, sol, ench, ref errorMessage, OnInitializeProgress);
+                            solution = Enchanter.GetSolutionDetails(workspace, sol, ench, out errorMessage, OnInitializeProgress);
                             PrivateLog($"case 1.2.1");
                         }
                         else
