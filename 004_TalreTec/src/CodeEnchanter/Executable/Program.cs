@@ -15,6 +15,7 @@ namespace TalreTec.CodeEnchanter.Executable
     {
         private static void OnInitializeProgress()
         {
+            IOI.Write("my_ce_prog_get_sol");
         }
         public static string ProbingPrivatePath = "lib/net46"; 
 
