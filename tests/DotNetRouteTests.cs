@@ -61,12 +61,13 @@ namespace TalreTec.CodeEnchanter.Tests
 
             Assert.Contains(CommonStrings.ErrorDeserializingDocument, messages);
             var documents = messages.Where(m => m.StartsWith("{")).Select(JsonConvert.DeserializeObject<MyDocument>).ToList();
-            Assert.Equal(5, documents.Single(d => d.Name == "Player.cs").Enchanters.Single().Count);
+            Assert.Equal(6, documents.Single(d => d.Name == "Player.cs").Enchanters.Single().Count);
             Assert.Equal(0, documents.Single(d => d.Name == "Menu.cs").Enchanters.Single().Count);
             var player = File.ReadAllText(sample.Folder + "Assets/Player.cs");
             Assert.Contains("if (Input.GetButton(\"Jump\"))\n            jumps++;\n        if (Input.GetButtonDown(\"Fire1\"))", player);
             Assert.Contains("Input.GetButtonUp(\"Jump\")", player);
             Assert.DoesNotContain("||", player);
+            Assert.DoesNotContain("GetKey", player);
             Assert.Contains("Input.GetKeyDown(KeyCode.Escape)", File.ReadAllText(sample.Folder + "Assets/Menu.cs"));
             Assert.Equal(CommonStrings.Terminate, messages.Last());
         }

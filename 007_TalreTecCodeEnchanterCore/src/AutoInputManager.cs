@@ -158,7 +158,7 @@ namespace TalreTec.CodeEnchanter.Core
                         })
                         .FirstOrDefault()
                         .Name;
-                    virtualButton = CheckStringArgument(keycode);
+                    virtualButton = unityInputManager.GetVirtualButtonWithKeycode(keycode);
                 }
 
             }
