@@ -255,7 +255,7 @@ namespace TalreTec.CodeEnchanter.ExecutableProxy
         public static void Main(string[] args)
         {
             PrivateLogger.Log("Main " + args.ToString());
-            Call("Main", args);
+            Call("Main", new object[] { args });
         }
 
     }
