@@ -71,7 +71,7 @@ namespace Game
 
         static MyDocument Document(string name = "Player.cs", string projectName = "Game")
         {
-            return new MyDocument { Name = name, Folders = "", ProjectName = projectName, Enchanters = { new MyEnchanter { Name = "Auto Input Manager" } } };
+            return TestSupport.Document(name, "", projectName);
         }
 
         [Fact]

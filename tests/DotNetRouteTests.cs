@@ -26,7 +26,7 @@ namespace TalreTec.CodeEnchanter.Tests
 
         static MyDocument Document(string name)
         {
-            return new MyDocument { Name = name, Folders = "Assets", ProjectName = "Assembly-CSharp", Enchanters = { new MyEnchanter { Name = "Auto Input Manager" } } };
+            return TestSupport.Document(name, "Assets", "Assembly-CSharp");
         }
 
         [Fact]

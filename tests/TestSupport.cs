@@ -18,6 +18,12 @@ namespace TalreTec.CodeEnchanter.Tests
             ELogger.OnLogged += (level, message) => { lock (Logs) Logs.Add(message); };
         }
 
+        /// <summary>A document as the host sends it, carrying the one enchanter with Count 0.</summary>
+        public static MyDocument Document(string name, string folders, string projectName)
+        {
+            return new MyDocument { Name = name, Folders = folders, ProjectName = projectName, Enchanters = { new MyEnchanter { Name = "Auto Input Manager" } } };
+        }
+
         public static string RepoRoot()
         {
             var directory = AppContext.BaseDirectory;
