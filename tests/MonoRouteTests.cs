@@ -42,6 +42,16 @@ namespace TalreTec.CodeEnchanter.Tests
         }
 
         [Fact]
+        public void ProxyMainAnswersInConsoleModeAndRefusesTwoArguments()
+        {
+            var lines = RunMono("main", CommonStrings.InitializeArgument, "", "../UnityProject/Assets/CodeEnchanter/");
+            Assert.Contains(lines, l => l.StartsWith("{\"Enchanters\":[{\"Name\":\"Auto Input Manager\","));
+            Assert.Equal(CommonStrings.Terminate, lines.Last());
+            lines = RunMono("main", CommonStrings.InitializeArgument, "");
+            Assert.Equal(new[] { CommonStrings.ErrorArgument, CommonStrings.Terminate }, lines.TakeLast(2));
+        }
+
+        [Fact]
         public void MSBuildHelperNamesAnExistingFolder()
         {
             Assert.True(Directory.Exists(RunMono("msbuild").Single()));

@@ -276,6 +276,7 @@ public static class AssemblyResolver
         public static void Main(string[] args)
         {
             Init();
+            IOI.Initialize(IntPtr.Zero, IntPtr.Zero);
             Program.Main(args);
         }
     }

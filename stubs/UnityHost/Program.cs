@@ -4,7 +4,8 @@
  * with it until my_ce_ter, printing each message. For ench it first runs init and sol as the editor
  * does, then answers each my_ce_it with the next document, carrying every enchanter, and my_ce_end.
  * On .NET the executable is ExecutableApp's Main2; under Mono (net472) it is EnchanterProxy's
- * ProcessCLR, and there `hello` and `msbuild` (MSBuildHelper in an AppDomain of its own) also run.
+ * ProcessCLR, and there `hello`, `main <arguments>` (EnchanterProxy.Main, console mode) and
+ * `msbuild` (MSBuildHelper in an AppDomain of its own) also run.
  */
 using System;
 using System.Collections.Generic;
@@ -32,6 +33,11 @@ namespace UnityHost
             if (command == "hello")
             {
                 TalreTec.CodeEnchanter.ExecutableProxy.EnchanterProxy.ProcessHelloWorld(string.Join(CommonStrings.ArgumentSeperator, 0, 0, command, solutionPath, enchanterPath));
+                return;
+            }
+            if (command == "main")
+            {
+                TalreTec.CodeEnchanter.ExecutableProxy.EnchanterProxy.Main(args.Skip(1).ToArray());
                 return;
             }
             if (command == "msbuild")
