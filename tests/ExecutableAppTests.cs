@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using TalreTec.CodeEnchanter.Common;
 using Xunit;
 
@@ -29,6 +31,25 @@ namespace TalreTec.CodeEnchanter.Tests
             var lines = output.ToString().TrimEnd().Split(Environment.NewLine);
             Assert.Contains("{\"Enchanters\":[{\"Name\":\"Auto Input Manager\",", output.ToString());
             Assert.Equal(CommonStrings.Terminate, lines[^1]);
+        }
+
+        [Fact]
+        public void SolWithoutAnMSBuildAssemblyAnswersTheErrorInsteadOfOverflowingTheStack()
+        {
+            // The built executable, its dependency list dropped, so that Microsoft.Build.dll alone is missing.
+            var built = Path.GetDirectoryName(typeof(ExecutableApp.Program).Assembly.Location);
+            var app = Path.Combine(Path.GetTempPath(), "CE_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(app);
+            foreach (var file in Directory.GetFiles(built).Where(f => !f.EndsWith(".deps.json") && Path.GetFileName(f) != "Microsoft.Build.dll"))
+                File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
+            var sample = TestSupport.CopySample();
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = app, RedirectStandardOutput = true };
+            start.ArgumentList.Add("TalreTec.CodeEnchanter.ExecutableApp.dll");
+            start.ArgumentList.Add(string.Join(CommonStrings.ArgumentSeperator, 0, 0, CommonStrings.SolutionArgument, sample + "Game.sln", sample + "Assets/CodeEnchanter/"));
+            using var process = Process.Start(start);
+            var lines = process.StandardOutput.ReadToEnd().TrimEnd().Split('\n');
+            process.WaitForExit();
+            Assert.Equal(new[] { CommonStrings.ErrorGettingSolutionDetails, CommonStrings.Terminate }, lines.TakeLast(2));
         }
     }
 }

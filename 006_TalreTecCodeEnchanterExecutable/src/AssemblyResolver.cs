@@ -74,7 +74,7 @@ public static class AssemblyResolver
                     return Assembly.LoadFrom(fullPath);
             }
 
-            Assembly assembly = Assembly.Load(requestedAssembly.Name);
+            Assembly assembly = AssemblyResolver123.LoadWithoutHandler(CurrentDomain_AssemblyResolve_ORJ, requestedAssembly.Name);
             Version assemblyLoadedVersion = assembly.GetName().Version;
             string publicKeyTokenLoaded = GetPublicKeyTokenFromAssembly(assembly);
 
@@ -120,7 +120,7 @@ public static class AssemblyResolver
                     return Assembly.LoadFrom(fullPath);
             }
 
-            Assembly assembly = Assembly.Load(requestedAssembly.Name);
+            Assembly assembly = AssemblyResolver123.LoadWithoutHandler(CurrentDomain_AssemblyResolve_OLD, requestedAssembly.Name);
             Version assemblyLoadedVersion = assembly.GetName().Version;
             string publicKeyTokenLoaded = GetPublicKeyTokenFromAssembly(assembly);
 
@@ -170,7 +170,7 @@ public static class AssemblyResolver
                 if (!assemblyNames.Contains(requestedAssembly.Name))
                     return null;
 
-                return Assembly.Load(requestedAssembly.Name);
+                return AssemblyResolver123.LoadWithoutHandler(CurrentDomain_AssemblyResolve_NEW, requestedAssembly.Name);
             }
             catch
             {

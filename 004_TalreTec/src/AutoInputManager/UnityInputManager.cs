@@ -74,9 +74,15 @@ namespace TalreTec.AutoInputManager
  
             var deserializer = new DeserializerBuilder().WithTagMapping("tag:unity3d.com,2011:13", typeof(Class13Mapper)).Build();
 
-            var result = deserializer.Deserialize<Class13Mapper>(reader);
-
-            reader.Close();
+            Class13Mapper result;
+            try
+            {
+                result = deserializer.Deserialize<Class13Mapper>(reader);
+            }
+            finally
+            {
+                reader.Close();
+            }
 
             InputManagerMapper im = result.InputManager;
             this.inputManager = new InputManager(im);

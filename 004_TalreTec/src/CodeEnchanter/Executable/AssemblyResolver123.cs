@@ -66,6 +66,21 @@ namespace TalreTec.CodeEnchanter.Executable
         {
         }
 
+        // Loads by simple name with the handler taken off, so that an absent assembly fails
+        // instead of raising the same handler again until the stack overflows.
+        public static Assembly LoadWithoutHandler(ResolveEventHandler handler, string name)
+        {
+            AppDomain.CurrentDomain.AssemblyResolve -= handler;
+            try
+            {
+                return Assembly.Load(name);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve += handler;
+            }
+        }
+
         static string GetPublicKeyTokenFromAssembly(Assembly assembly)
         {
             byte[] token = assembly.GetName().GetPublicKeyToken();
@@ -128,7 +143,7 @@ namespace TalreTec.CodeEnchanter.Executable
             }
 
             
-            var refrassembly = Assembly.Load(assemblyName.Name);
+            var refrassembly = LoadWithoutHandler(CurrentDomain_AssemblyResolve_ORJ, assemblyName.Name);
             Version? newVersion = refrassembly.GetName().Version;
             string PublicKeyToken = GetPublicKeyTokenFromAssembly(refrassembly);
 
@@ -192,7 +207,7 @@ namespace TalreTec.CodeEnchanter.Executable
 
 
 
-            var refrassembly = Assembly.Load(assemblyName.Name);
+            var refrassembly = LoadWithoutHandler(CurrentDomain_AssemblyResolve_OLD, assemblyName.Name);
             Version? newVersion = refrassembly.GetName().Version;
             string PublicKeyToken = GetPublicKeyTokenFromAssembly(refrassembly);
 
@@ -265,7 +280,7 @@ namespace TalreTec.CodeEnchanter.Executable
                 {
                     return null;
                 }
-                return Assembly.Load(assemblyName.Name);
+                return LoadWithoutHandler(CurrentDomain_AssemblyResolve, assemblyName.Name);
 
 
             }

@@ -206,11 +206,16 @@ namespace TalreTec.CodeEnchanter.Executable
                     return Assembly.LoadFrom(assemblyPath);
                 }
 
-                old = Assembly.Load(an.Name);
+                old = LoadASS(an.Name);
             }
             else
             {
-                old = Assembly.Load(an.Name);
+                old = LoadASS(an.Name);
+            }
+
+            if (old == null)
+            {
+                return null;
             }
 
             var version = old.GetName().Version;
@@ -409,7 +414,15 @@ namespace TalreTec.CodeEnchanter.Executable
 
                 PrivateLog("init options");
 
-                InitializeOptions(ench);
+                try
+                {
+                    InitializeOptions(ench);
+                }
+                catch (Exception ex)
+                {
+                    // The defaults stay, so the command still answers and ends with my_ce_ter.
+                    ELogger.Log(ELogger.Level.Error, ex.ToString());
+                }
 
                 PrivateLog("init options2");
                 if (args[0] == "my_ce_init")

@@ -84,24 +84,33 @@ namespace TalreTec.CodeEnchanter.Executable
             var projx = XDocument.Load(projectFile1);
             Transform(projx);
             projx.Save(projectFile);
-            ELogger.Log(ELogger.Level.Info, "Buildalyzer create 3 " + sb.ToString());
-            var manager = new AnalyzerManager(options);
-            ELogger.Log(ELogger.Level.Info, "Buildalyzer create 4 " + sb.ToString());
-            var analyzer = manager.GetProject(projectFile);
-            ELogger.Log(ELogger.Level.Info, "Buildalyzer create 5 " + sb.ToString());
-            var workspace = analyzer.GetWorkspace();
-            ELogger.Log(ELogger.Level.Info, "Buildalyzer create 6 " + sb.ToString());
-            var results = analyzer.Build();
-            ELogger.Log(ELogger.Level.Info, "Buildalyzer create 7 " + sb.ToString());
-            if (results.OverallSuccess)
-                ELogger.Log(ELogger.Level.Trace, "Buildalyzer success");
-            else
+            try
             {
-                ELogger.Log(ELogger.Level.Error, "Buildalyzer failure");
-                ELogger.Log(ELogger.Level.Error, sb.ToString());
+                ELogger.Log(ELogger.Level.Info, "Buildalyzer create 3 " + sb.ToString());
+                var manager = new AnalyzerManager(options);
+                ELogger.Log(ELogger.Level.Info, "Buildalyzer create 4 " + sb.ToString());
+                var analyzer = manager.GetProject(projectFile);
+                ELogger.Log(ELogger.Level.Info, "Buildalyzer create 5 " + sb.ToString());
+                var workspace = analyzer.GetWorkspace();
+                ELogger.Log(ELogger.Level.Info, "Buildalyzer create 6 " + sb.ToString());
+                var results = analyzer.Build();
+                ELogger.Log(ELogger.Level.Info, "Buildalyzer create 7 " + sb.ToString());
+                if (results.OverallSuccess)
+                    ELogger.Log(ELogger.Level.Trace, "Buildalyzer success");
+                else
+                {
+                    ELogger.Log(ELogger.Level.Error, "Buildalyzer failure");
+                    ELogger.Log(ELogger.Level.Error, sb.ToString());
+                    error = CommonStrings.ErrorMSWorkspace;
+                    workspace.Dispose();
+                    workspace = null;
+                }
+                return workspace;
             }
-            File.Delete(projectFile);
-            return workspace;
+            finally
+            {
+                File.Delete(projectFile);
+            }
         }
     }
 }
