@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using TalreTec.CodeEnchanter.Common;
 using Xunit;
 
@@ -34,6 +36,11 @@ namespace TalreTec.CodeEnchanter.Tests
             Assert.True(text.Length > 1024);
             Assert.Equal(text, received);
             Assert.Contains("logged over IOI", TestSupport.Logs);
+
+            // A peer that exits before the end marker ends the read with what came, instead of hanging it.
+            var cut = Task.Run(() => IOI.Read(new StringReader("cut short"), TextWriter.Null));
+            Assert.True(cut.Wait(10000));
+            Assert.Equal("cut short", cut.Result);
         }
 
         [Fact]

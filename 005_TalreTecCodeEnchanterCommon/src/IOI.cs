@@ -132,7 +132,7 @@ namespace TalreTec.CodeEnchanter.Common
 
 					ELogger.Log(level, input);
 				}
-                else if (input == CommonStrings.IOI_End)
+                else if (input == CommonStrings.IOI_End || input == null) // null: the peer closed its end
                 {
                     break;
                 }
