@@ -33,7 +33,7 @@ public static class AssemblyResolver
             byte[] ba = assembly.GetName().GetPublicKeyToken();
             if (ba == null || ba.Length == 0)
             {
-                return "None";
+                return "null";
             }
 
             string result = string.Empty;
@@ -315,6 +315,7 @@ public static class AssemblyResolver
                 if (headerDisplayed)
                 {
                     error = "my_ce_err_msw";
+                    ws.Dispose();
                     return null;
                 }
             }

@@ -86,7 +86,7 @@ namespace TalreTec.CodeEnchanter.Executable
             byte[] token = assembly.GetName().GetPublicKeyToken();
 
             if (token == null || token.Length == 0)
-                return "None";
+                return "null";
 
             string PublicKeyToken = String.Empty;
             for (int i = 0; i < token.GetLength(0); i++)

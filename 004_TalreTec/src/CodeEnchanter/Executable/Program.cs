@@ -113,7 +113,7 @@ namespace TalreTec.CodeEnchanter.Executable
             var ida = assembly.GetName().GetPublicKeyToken();
             if (ida == null || ida.Length == 0)
             {
-                return "None";
+                return "null";
             }
 
             string ret = string.Empty;
