@@ -53,8 +53,8 @@ namespace TalreTec.CodeEnchanter.Core
                 var name1 = memberAccess.Name.Identifier.Text;
                 if (name1 == "GetKey" || name1 == "GetKeyDown" || name1 == "GetKeyUp")
                 {
-                    if (memberAccess.Expression is IdentifierNameSyntax i1 &&
-                        (i1.Identifier.Text == "Input" || i1.Identifier.Text == "UnityEngine.Input"))
+                    if (memberAccess.Expression is ExpressionSyntax i1 &&
+                        (i1.ToString() == "Input" || i1.ToString() == "UnityEngine.Input"))
                     {
                         if (SemanticModel.GetTypeInfo(i1).Type.IsTypeCheck("UnityEngine", "Input"))
                         {
@@ -210,8 +210,8 @@ namespace TalreTec.CodeEnchanter.Core
                 var name1 = memberAccess.Name.Identifier.Text;
                 if (name1 == "GetButton" || name1 == "GetButtonDown" || name1 == "GetButtonUp")
                 {
-                    if (memberAccess.Expression is IdentifierNameSyntax i1 &&
-                        (i1.Identifier.Text == "Input" || i1.Identifier.Text == "UnityEngine.Input"))
+                    if (memberAccess.Expression is ExpressionSyntax i1 &&
+                        (i1.ToString() == "Input" || i1.ToString() == "UnityEngine.Input"))
                     {
                         if (SemanticModel.GetTypeInfo(i1).Type.IsTypeCheck("UnityEngine", "Input"))
                         {

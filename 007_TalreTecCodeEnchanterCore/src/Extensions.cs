@@ -607,7 +607,7 @@ namespace TalreTec.CodeEnchanter.Core {
 
 			var doStatement = s as DoStatementSyntax;
 			if (doStatement != null) {
-				var ret = CreateLeadingTrivia(doStatement.DoKeyword.TrailingTrivia, doStatement.WhileKeyword.TrailingTrivia);
+				var ret = CreateTrailingTrivia(doStatement.DoKeyword.TrailingTrivia, doStatement.WhileKeyword.TrailingTrivia);
 				var block = doStatement.Statement as BlockSyntax;
 				if (block != null) {
 					ret = CreateTrailingTrivia(ret, block.OpenBraceToken.TrailingTrivia);
