@@ -420,7 +420,7 @@ namespace TalreTec.CodeEnchanter.Executable
                 }
                 catch (Exception ex)
                 {
-                    // The defaults stay, so the command still answers and ends with my_ce_ter.
+                    // The options in place (the defaults at first) stay, so the command still ends with my_ce_ter.
                     ELogger.Log(ELogger.Level.Error, ex.ToString());
                 }
 
