@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Threading.Tasks;
 using TalreTec.CodeEnchanter.Common;
 using Xunit;
 
@@ -38,9 +37,11 @@ namespace TalreTec.CodeEnchanter.Tests
             Assert.Contains("logged over IOI", TestSupport.Logs);
 
             // A peer that exits before the end marker ends the read with what came, instead of hanging it.
-            var cut = Task.Run(() => IOI.Read(new StringReader("cut short"), TextWriter.Null));
-            Assert.True(cut.Wait(10000));
-            Assert.Equal("cut short", cut.Result);
+            string cut = null;
+            var host = new Thread(() => cut = IOI.Read(new StringReader("cut short"), TextWriter.Null)) { IsBackground = true };
+            host.Start();
+            Assert.True(host.Join(10000));
+            Assert.Equal("cut short", cut);
         }
 
         [Fact]
