@@ -16,9 +16,7 @@ namespace TalreTec.CodeEnchanter.Common
         {
             IsInitialized = inPtr != IntPtr.Zero && outPtr != IntPtr.Zero;
 
-            var writer = new MYWriter(outPtr);
-
-            Initialize(new MYReader(inPtr), writer);
+            Initialize(new MYReader(inPtr), new MYWriter(outPtr));
         }
 
         public static void Initialize(TextReader reader, TextWriter writer)

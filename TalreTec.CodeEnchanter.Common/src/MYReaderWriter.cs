@@ -34,10 +34,10 @@ namespace TalreTec.CodeEnchanter.Common
 			// Write data!
 			var bytes = Encoding.Unicode.GetBytes(str);
 			int length = bytes.Length;
-			if (bytes.Length > IOI.PtrSize - Offset || bytes.Length > 32767)
+			if (bytes.Length > IOI.PtrSize - Offset || bytes.Length > Int16.MaxValue)
 			{
 				ELogger.Log(ELogger.Level.Error, CommonStrings.ErrorIOIBufferOverflow);
-				length = Math.Min(Math.Min(bytes.Length, IOI.PtrSize - Offset), 32767);
+				length = Math.Min(Math.Min(bytes.Length, IOI.PtrSize - Offset), Int16.MaxValue);
 				length -= length % 2;
 			}
 
