@@ -19,8 +19,8 @@ namespace TalreTec.CodeEnchanter.Executable
         }
         public static string ProbingPrivatePath = "lib/net46"; 
 
-        private static Dictionary<string, string> assTokens = new Dictionary<string, string>();
-        private static Dictionary<string, string> assVersions = new Dictionary<string, string>();
+        private static Dictionary<string, string> assemblyTokens = new Dictionary<string, string>();
+        private static Dictionary<string, string> assemblyVersions = new Dictionary<string, string>();
         private static string[] assemblyNames = new[] {
             "Microsoft.Extensions.Logging.Abstractions",
             "Microsoft.Build",
@@ -67,31 +67,31 @@ namespace TalreTec.CodeEnchanter.Executable
 
         static Program()
         {
-            assTokens["System.Collections.Immutable"] = "b03f5f7f11d50a3a";
-            assTokens["System.IO.Compression"] = "b77a5c561934e089";
-            assTokens["System.ValueTuple"] = "cc7b13ffcd2ddd51";
-            assTokens["System.Reflection.Metadata"] = "b03f5f7f11d50a3a";
-            assTokens["System.Security.Cryptography.Algorithms"] = "b03f5f7f11d50a3a";
-            assTokens["System.Text.Encoding.CodePages"] = "b03f5f7f11d50a3a";
-            assTokens["System.Composition.AttributedModel"] = "b03f5f7f11d50a3a";
-            assTokens["System.Composition.Runtime"] = "b03f5f7f11d50a3a";
-            assTokens["System.Composition.TypedParts"] = "b03f5f7f11d50a3a";
-            assTokens["System.Composition.Hosting"] = "b03f5f7f11d50a3a";
-            assTokens["System.Threading.Tasks.Dataflow"] = "b03f5f7f11d50a3a";
-            assTokens["System.Xml.XPath.XDocument"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Collections.Immutable"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.IO.Compression"] = "b77a5c561934e089";
+            assemblyTokens["System.ValueTuple"] = "cc7b13ffcd2ddd51";
+            assemblyTokens["System.Reflection.Metadata"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Security.Cryptography.Algorithms"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Text.Encoding.CodePages"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Composition.AttributedModel"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Composition.Runtime"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Composition.TypedParts"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Composition.Hosting"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Threading.Tasks.Dataflow"] = "b03f5f7f11d50a3a";
+            assemblyTokens["System.Xml.XPath.XDocument"] = "b03f5f7f11d50a3a";
 
-            assVersions["System.Collections.Immutable"] = "1.2.3.0";
-            assVersions["System.IO.Compression"] = "4.1.2.0";
-            assVersions["System.ValueTuple"] = "4.0.3.0";
-            assVersions["System.Reflection.Metadata"] = "1.4.3.0";
-            assVersions["System.Security.Cryptography.Algorithms"] = "4.3.0.0";
-            assVersions["System.Text.Encoding.CodePages"] = "4.1.1.0";
-            assVersions["System.Composition.AttributedModel"] = "1.0.33.0";
-            assVersions["System.Composition.Runtime"] = "1.0.33.0";
-            assVersions["System.Composition.TypedParts"] = "1.0.33.0";
-            assVersions["System.Composition.Hosting"] = "1.0.33.0";
-            assVersions["System.Threading.Tasks.Dataflow"] = "4.6.3.0";
-            assVersions["System.Xml.XPath.XDocument"] = "4.1.0.0";
+            assemblyVersions["System.Collections.Immutable"] = "1.2.3.0";
+            assemblyVersions["System.IO.Compression"] = "4.1.2.0";
+            assemblyVersions["System.ValueTuple"] = "4.0.3.0";
+            assemblyVersions["System.Reflection.Metadata"] = "1.4.3.0";
+            assemblyVersions["System.Security.Cryptography.Algorithms"] = "4.3.0.0";
+            assemblyVersions["System.Text.Encoding.CodePages"] = "4.1.1.0";
+            assemblyVersions["System.Composition.AttributedModel"] = "1.0.33.0";
+            assemblyVersions["System.Composition.Runtime"] = "1.0.33.0";
+            assemblyVersions["System.Composition.TypedParts"] = "1.0.33.0";
+            assemblyVersions["System.Composition.Hosting"] = "1.0.33.0";
+            assemblyVersions["System.Threading.Tasks.Dataflow"] = "4.6.3.0";
+            assemblyVersions["System.Xml.XPath.XDocument"] = "4.1.0.0";
 
             if (!ELogger.HasSubscriber)
             {
@@ -110,29 +110,29 @@ namespace TalreTec.CodeEnchanter.Executable
 
         private static string GetPublicKeyTokenFromAssembly(Assembly assembly)
         {
-            var ida = assembly.GetName().GetPublicKeyToken();
-            if (ida == null || ida.Length == 0)
+            var token = assembly.GetName().GetPublicKeyToken();
+            if (token == null || token.Length == 0)
             {
                 return "null";
             }
 
             string ret = string.Empty;
-            for (int i = 0; i < ida.GetLength(0); i++)
-                ret += string.Format("{0:x2}", ida[i]);
+            for (int i = 0; i < token.GetLength(0); i++)
+                ret += string.Format("{0:x2}", token[i]);
 
             return ret;
         }
 
-        private static Assembly LoadASS(string name)
+        private static Assembly LoadAssembly(string name)
         {
             PrivateLog($"ass1.1");
-            Assembly mom = null;
+            Assembly assembly = null;
             try
             {
                 System.AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
 
                 PrivateLog($"ass1.2");
-                mom = Assembly.Load(name);
+                assembly = Assembly.Load(name);
                 PrivateLog($"ass1.3");
             }
             catch (Exception e)
@@ -149,18 +149,18 @@ namespace TalreTec.CodeEnchanter.Executable
 
             PrivateLog($"ass1.7");
 
-            return mom;
+            return assembly;
         }
 
-        private static Assembly LoadASS(AssemblyName name)
+        private static Assembly LoadAssembly(AssemblyName name)
         {
             PrivateLog($"ass2.1");
 
-            Assembly mom = null;
+            Assembly assembly = null;
             try
             {
                 PrivateLog($"ass2.2");
-                mom = Assembly.Load(name);
+                assembly = Assembly.Load(name);
                 PrivateLog($"ass2.3");
             }
             catch (Exception e)
@@ -176,7 +176,7 @@ namespace TalreTec.CodeEnchanter.Executable
 
             PrivateLog($"ass2.7");
 
-            return mom;
+            return assembly;
         }
 
         public static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
@@ -193,7 +193,7 @@ namespace TalreTec.CodeEnchanter.Executable
             PrivateLog($"handler1.2: {an.Version?.ToString()}");
             PrivateLog($"handler2: {an.Name}");
 
-            Assembly old;
+            Assembly loadedAssembly;
             if (!string.IsNullOrEmpty(ProbingPrivatePath))
             {
                 string codebaseDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -206,21 +206,21 @@ namespace TalreTec.CodeEnchanter.Executable
                     return Assembly.LoadFrom(assemblyPath);
                 }
 
-                old = LoadASS(an.Name);
+                loadedAssembly = LoadAssembly(an.Name);
             }
             else
             {
-                old = LoadASS(an.Name);
+                loadedAssembly = LoadAssembly(an.Name);
             }
 
-            if (old == null)
+            if (loadedAssembly == null)
             {
                 return null;
             }
 
-            var version = old.GetName().Version;
+            var version = loadedAssembly.GetName().Version;
 
-            string token = GetPublicKeyTokenFromAssembly(old);
+            string token = GetPublicKeyTokenFromAssembly(loadedAssembly);
 
             an.Version = version;
 
@@ -237,10 +237,10 @@ namespace TalreTec.CodeEnchanter.Executable
 
             PrivateLog($"handler3: {an.Name}");
 
-            var were = Assembly.Load(an);
-            PrivateLog($"handler4: {were.FullName}");
+            var resolvedAssembly = Assembly.Load(an);
+            PrivateLog($"handler4: {resolvedAssembly.FullName}");
 
-            return were;
+            return resolvedAssembly;
         }
 
         private static bool IsPrivateLogging = false;
