@@ -122,9 +122,7 @@ namespace TalreTec.CodeEnchanter.Executable
 
                 if (File.Exists(path))
                 {
-                    var ret = Assembly.LoadFrom(path);
-
-                    return ret;
+                    return Assembly.LoadFrom(path);
                 }
             }
 
@@ -136,26 +134,24 @@ namespace TalreTec.CodeEnchanter.Executable
 
                 if (File.Exists(fileName))
                 {
-                    var ret = Assembly.LoadFrom(fileName);
-
-                    return ret;
+                    return Assembly.LoadFrom(fileName);
                 }
             }
 
             
-            var refrassembly = LoadWithoutHandler(CurrentDomain_AssemblyResolve_ORJ, assemblyName.Name);
-            Version? newVersion = refrassembly.GetName().Version;
-            string PublicKeyToken = GetPublicKeyTokenFromAssembly(refrassembly);
+            var loadedAssembly = LoadWithoutHandler(CurrentDomain_AssemblyResolve_ORJ, assemblyName.Name);
+            Version? newVersion = loadedAssembly.GetName().Version;
+            string PublicKeyToken = GetPublicKeyTokenFromAssembly(loadedAssembly);
 
             assemblyName.Version = newVersion;
             assemblyName.SetPublicKeyToken(new AssemblyName("x, PublicKeyToken=" + PublicKeyToken).GetPublicKeyToken());
             assemblyName.CultureInfo = CultureInfo.InvariantCulture;
             PrivateLog("handler3: " + assemblyName.Name);
-            Assembly a2 = Assembly.Load(assemblyName);
-            PrivateLog("handler4: " + a2.FullName);
+            Assembly resolvedAssembly = Assembly.Load(assemblyName);
+            PrivateLog("handler4: " + resolvedAssembly.FullName);
 
 
-            return a2;
+            return resolvedAssembly;
             
         }
 
@@ -177,16 +173,12 @@ namespace TalreTec.CodeEnchanter.Executable
 
                 if (File.Exists(path))
                 {
-                    var ret = Assembly.LoadFrom(path);
-
-                    return ret;
+                    return Assembly.LoadFrom(path);
                 }
                 path = Path.Combine(MSBuildPath, "Roslyn", dllName);
                 if (File.Exists(path))
                 {
-                    var ret = Assembly.LoadFrom(path);
-
-                    return ret;
+                    return Assembly.LoadFrom(path);
                 }
             }
 
@@ -198,28 +190,26 @@ namespace TalreTec.CodeEnchanter.Executable
 
                 if (File.Exists(fileName))
                 {
-                    var ret = Assembly.LoadFrom(fileName);
-
-                    return ret;
+                    return Assembly.LoadFrom(fileName);
                 }
             }
 
 
 
 
-            var refrassembly = LoadWithoutHandler(CurrentDomain_AssemblyResolve_OLD, assemblyName.Name);
-            Version? newVersion = refrassembly.GetName().Version;
-            string PublicKeyToken = GetPublicKeyTokenFromAssembly(refrassembly);
+            var loadedAssembly = LoadWithoutHandler(CurrentDomain_AssemblyResolve_OLD, assemblyName.Name);
+            Version? newVersion = loadedAssembly.GetName().Version;
+            string PublicKeyToken = GetPublicKeyTokenFromAssembly(loadedAssembly);
 
             assemblyName.Version = newVersion;
             assemblyName.SetPublicKeyToken(new AssemblyName("x, PublicKeyToken=" + PublicKeyToken).GetPublicKeyToken());
             assemblyName.CultureInfo = CultureInfo.InvariantCulture;
             PrivateLog("handler3: " + assemblyName.Name);
-            Assembly a2 = Assembly.Load(assemblyName);
-            PrivateLog("handler4: " + a2.FullName);
+            Assembly resolvedAssembly = Assembly.Load(assemblyName);
+            PrivateLog("handler4: " + resolvedAssembly.FullName);
 
 
-            return a2;
+            return resolvedAssembly;
 
         }
 
@@ -246,16 +236,12 @@ namespace TalreTec.CodeEnchanter.Executable
 
                     if (File.Exists(path))
                     {
-                        var ret = Assembly.LoadFile(path);
-
-                        return ret;
+                        return Assembly.LoadFile(path);
                     }
                     path = Path.Combine(MSBuildPath, "Roslyn", dllName);
                     if (File.Exists(path))
                     {
-                        var ret = Assembly.LoadFile(path);
-
-                        return ret;
+                        return Assembly.LoadFile(path);
                     }
 
                 }
@@ -268,9 +254,7 @@ namespace TalreTec.CodeEnchanter.Executable
 
                     if (File.Exists(fileName))
                     {
-                        var ret = Assembly.LoadFile(fileName);
-
-                        return ret;
+                        return Assembly.LoadFile(fileName);
                     }
                 }
 
