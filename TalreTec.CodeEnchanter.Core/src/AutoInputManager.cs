@@ -36,48 +36,48 @@ namespace TalreTec.CodeEnchanter.Core
 
         public override SyntaxNode VisitInvocationExpression(InvocationExpressionSyntax node)
         {
-            var n1 = (InvocationExpressionSyntax)base.VisitInvocationExpression(node);
+            var visited = (InvocationExpressionSyntax)base.VisitInvocationExpression(node);
 
-            if (n1.Parent == null)
+            if (visited.Parent == null)
             {
-                n1 = (InvocationExpressionSyntax)helper.ReplaceNode(node, n1);
+                visited = (InvocationExpressionSyntax)helper.ReplaceNode(node, visited);
             }
 
-            node = n1;
+            node = visited;
             node = (InvocationExpressionSyntax)helper.Update(node, DocumentId);
 
             string virtualButton = null;
             var memberAccess = node.Expression as MemberAccessExpressionSyntax;
             if (memberAccess != null)
             {
-                var name1 = memberAccess.Name.Identifier.Text;
-                if (name1 == "GetKey" || name1 == "GetKeyDown" || name1 == "GetKeyUp")
+                var methodName = memberAccess.Name.Identifier.Text;
+                if (methodName == "GetKey" || methodName == "GetKeyDown" || methodName == "GetKeyUp")
                 {
-                    if (memberAccess.Expression is ExpressionSyntax i1 &&
-                        (i1.ToString() == "Input" || i1.ToString() == "UnityEngine.Input"))
+                    if (memberAccess.Expression is ExpressionSyntax receiver &&
+                        (receiver.ToString() == "Input" || receiver.ToString() == "UnityEngine.Input"))
                     {
-                        if (SemanticModel.GetTypeInfo(i1).Type.IsTypeCheck("UnityEngine", "Input"))
+                        if (SemanticModel.GetTypeInfo(receiver).Type.IsTypeCheck("UnityEngine", "Input"))
                         {
                             if (node.ArgumentList.Arguments.Count == 1)
                             {
                                 var argument = node.ArgumentList.Arguments[0].Expression;
-                                if (argument is LiteralExpressionSyntax l1)
+                                if (argument is LiteralExpressionSyntax literalArgument)
                                 {
-                                    if (l1.Token.Kind() == SyntaxKind.StringLiteralToken)
+                                    if (literalArgument.Token.Kind() == SyntaxKind.StringLiteralToken)
                                     {
-                                        string text1 = l1.Token.Text;
-                                        virtualButton = CheckStringArgument(text1);
+                                        string text = literalArgument.Token.Text;
+                                        virtualButton = CheckStringArgument(text);
                                     }
                                 }
-                                else if (argument is MemberAccessExpressionSyntax m1)
+                                else if (argument is MemberAccessExpressionSyntax memberArgument)
                                 {
-                                    if (m1.Expression is IdentifierNameSyntax i2)
+                                    if (memberArgument.Expression is IdentifierNameSyntax enumName)
                                     {
-                                        if (i2.Identifier.Text.Contains("KeyCode"))
+                                        if (enumName.Identifier.Text.Contains("KeyCode"))
                                         {
                                             if (SemanticModel.GetTypeInfo(argument).Type.IsTypeCheck("UnityEngine", "KeyCode"))
                                             {
-                                                string keyname = m1.Name.Identifier.Text;
+                                                string keyname = memberArgument.Name.Identifier.Text;
                                                 virtualButton = unityInputManager.GetVirtualButtonWithKeycode(keyname);
                                             }                                           
                                         }
@@ -85,12 +85,12 @@ namespace TalreTec.CodeEnchanter.Core
 
                                     if (virtualButton == null)
                                     {
-                                        CheckConstants(ref virtualButton, m1);
+                                        CheckConstants(ref virtualButton, memberArgument);
                                     }
                                 }
-                                else if (argument is IdentifierNameSyntax i2)
+                                else if (argument is IdentifierNameSyntax identifierArgument)
                                 {
-                                    CheckConstants(ref virtualButton, i2);
+                                    CheckConstants(ref virtualButton, identifierArgument);
                                 }
                             }
                         }
@@ -173,15 +173,15 @@ namespace TalreTec.CodeEnchanter.Core
 
         public override SyntaxNode VisitBinaryExpression(BinaryExpressionSyntax node)
         {
-            var n1 = (BinaryExpressionSyntax)base.VisitBinaryExpression(node);
+            var visited = (BinaryExpressionSyntax)base.VisitBinaryExpression(node);
 
 
-            if (n1.Parent == null)
+            if (visited.Parent == null)
             {
-                n1 = (BinaryExpressionSyntax)helper.ReplaceNode(node, n1);
+                visited = (BinaryExpressionSyntax)helper.ReplaceNode(node, visited);
             }
 
-            node = n1;
+            node = visited;
             node = (BinaryExpressionSyntax)helper.Update(node, DocumentId);
 
             if (node.OperatorToken.Kind() == SyntaxKind.BarBarToken)
@@ -207,21 +207,21 @@ namespace TalreTec.CodeEnchanter.Core
         {
             if (node.Expression is MemberAccessExpressionSyntax memberAccess)
             {
-                var name1 = memberAccess.Name.Identifier.Text;
-                if (name1 == "GetButton" || name1 == "GetButtonDown" || name1 == "GetButtonUp")
+                var methodName = memberAccess.Name.Identifier.Text;
+                if (methodName == "GetButton" || methodName == "GetButtonDown" || methodName == "GetButtonUp")
                 {
-                    if (memberAccess.Expression is ExpressionSyntax i1 &&
-                        (i1.ToString() == "Input" || i1.ToString() == "UnityEngine.Input"))
+                    if (memberAccess.Expression is ExpressionSyntax receiver &&
+                        (receiver.ToString() == "Input" || receiver.ToString() == "UnityEngine.Input"))
                     {
-                        if (SemanticModel.GetTypeInfo(i1).Type.IsTypeCheck("UnityEngine", "Input"))
+                        if (SemanticModel.GetTypeInfo(receiver).Type.IsTypeCheck("UnityEngine", "Input"))
                         {
                             if (node.ArgumentList.Arguments.Count == 1)
                             {
-                                if (node.ArgumentList.Arguments[0].Expression is LiteralExpressionSyntax l1 &&
-                                    l1.Token.Kind() == SyntaxKind.StringLiteralToken)
+                                if (node.ArgumentList.Arguments[0].Expression is LiteralExpressionSyntax literal &&
+                                    literal.Token.Kind() == SyntaxKind.StringLiteralToken)
                                 {
-                                    string virtualButton1 = l1.Token.Text;
-                                    code = name1 + ";" + virtualButton1;                                    
+                                    string virtualButton = literal.Token.Text;
+                                    code = methodName + ";" + virtualButton;                                    
                                     return true;
                                 }
                             }
@@ -240,9 +240,9 @@ namespace TalreTec.CodeEnchanter.Core
             {
                 return IsInputButtonMethodAux(expression, out code);
             }
-            else if (node is ParenthesizedExpressionSyntax p1)
+            else if (node is ParenthesizedExpressionSyntax parenthesized)
             {
-                return IsInputButtonMethod(p1.Expression,out expression, out code);
+                return IsInputButtonMethod(parenthesized.Expression,out expression, out code);
             }
 
             code = null;
