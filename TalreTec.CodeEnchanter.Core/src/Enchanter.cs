@@ -229,10 +229,10 @@ namespace TalreTec.CodeEnchanter.Core
             {
                 // An enchanter runs only when the MyDocument carries an entry of the same name,
                 // and that entry receives its count.
-                var doc = myDocument.Enchanters.FirstOrDefault(e => e.Name == enchanter.Name);
-                if (doc != null)
+                var myEnchanter = myDocument.Enchanters.FirstOrDefault(e => e.Name == enchanter.Name);
+                if (myEnchanter != null)
                 {
-                    ELogger.Log(ELogger.Level.INFO, "Starting enchantment " + doc.Name + " on " + myDocument.Name);
+                    ELogger.Log(ELogger.Level.INFO, "Starting enchantment " + myEnchanter.Name + " on " + myDocument.Name);
                     enchanter.EnchantmentCount = 0;
                     var previousRoot = root;
                     SyntaxNode newRoot = null;
@@ -247,14 +247,14 @@ namespace TalreTec.CodeEnchanter.Core
                     }
                     catch (Exception exc)
                     {
-                        ELogger.Log(ELogger.Level.WARNING, "Failed enchantment " + doc.Name + " on " + myDocument.Name);
+                        ELogger.Log(ELogger.Level.WARNING, "Failed enchantment " + myEnchanter.Name + " on " + myDocument.Name);
                         ELogger.Log(ELogger.Level.WARNING, exc.ToString());
                     }
                     if (newRoot != null)
                     {
                         root = newRoot;
                         ApplyRoot(previousRoot);
-                        doc.Count = enchanter.EnchantmentCount;
+                        myEnchanter.Count = enchanter.EnchantmentCount;
 
                         if (EnchanterOptions.IsPostCompiling)
                         {
@@ -291,11 +291,11 @@ namespace TalreTec.CodeEnchanter.Core
                                 ELogger.Log(ELogger.Level.INFO, "Rolling back");
                                 root = previousRoot;
                                 ApplyRoot(newRoot);
-                                doc.Count = 0;
+                                myEnchanter.Count = 0;
                             }
                         }
 
-                        ELogger.Log(ELogger.Level.INFO, "(" + doc.Count + ") Finished enchantment " + doc.Name + " on " + myDocument.Name);
+                        ELogger.Log(ELogger.Level.INFO, "(" + myEnchanter.Count + ") Finished enchantment " + myEnchanter.Name + " on " + myDocument.Name);
                     }
                 }
             }

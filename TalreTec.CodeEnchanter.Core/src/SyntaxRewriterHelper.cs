@@ -115,18 +115,18 @@ namespace TalreTec.CodeEnchanter.Core
         // the Mono runtime; the reduced root is put onto Solution again, not onto nextSolution.
         if(root.GetAnnotatedNodesAndTokens(Simplifier.Annotation).Any() && !Enchanter.IsMonoRuntime)
         {
-          var d = Simplifier.ReduceAsync(nextSolution.GetDocument(documentId)).Result;
-          nextSolution = Solution.WithDocumentSyntaxRoot(documentId, d.GetSyntaxRootAsync().Result);
-          ELogger.Log(ELogger.Level.notice, "Syncing with simplifier '" + d?.Name + "' '" + nextSolution?.ToString() + "'");
+          var reducedDocument = Simplifier.ReduceAsync(nextSolution.GetDocument(documentId)).Result;
+          nextSolution = Solution.WithDocumentSyntaxRoot(documentId, reducedDocument.GetSyntaxRootAsync().Result);
+          ELogger.Log(ELogger.Level.notice, "Syncing with simplifier '" + reducedDocument?.Name + "' '" + nextSolution?.ToString() + "'");
         }
 
         ELogger.Log(ELogger.Level.information, $"Syncing with immediately '{isUpdatingWorkspaceImmediately}'");
 
         if(isUpdatingWorkspaceImmediately)
         {
-          // skipWorksapce is true when nextSolution already belongs to this workspace; when false
+          // isSameWorkspace is true when nextSolution already belongs to this workspace; when false
           // it only leads to a critical log, and the apply is still attempted.
-          var skipWorksapce = nextSolution.Workspace == workspace;
+          var isSameWorkspace = nextSolution.Workspace == workspace;
           var canApply = workspace.CanApplyChange(ApplyChangesKind.ChangeDocument);
           var success = workspace.TryApplyChanges(nextSolution);
 
@@ -137,7 +137,7 @@ namespace TalreTec.CodeEnchanter.Core
             IsSuccessfull = false;
           }
 
-          if(!skipWorksapce)
+          if(!isSameWorkspace)
           {
             ELogger.Log(ELogger.Level.critical, "Syncing not original workspace '" + nextSolution?.ToString() + "'");
           }
