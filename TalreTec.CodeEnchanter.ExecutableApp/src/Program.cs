@@ -13,7 +13,7 @@ namespace TalreTec.CodeEnchanter.ExecutableApp
         public static void Main(string[] args)
         {
             // With no arguments, an empty string is passed on rather than indexing past the end.
-            string output = args.Length > 0 ? args[0] : "";
+            string arg = args.Length > 0 ? args[0] : "";
 
             TalreTec.CodeEnchanter.Executable.Program.ProbingPrivatePath = "lib/netstandard2.0";
             // Removing before adding keeps the handler registered once, even if both entry points
@@ -23,7 +23,7 @@ namespace TalreTec.CodeEnchanter.ExecutableApp
 
             Executable.Program.workspaceManager = new Executable.WorkspaceManagerCore();
 
-            TalreTec.CodeEnchanter.Executable.Program.ProcessCLR(output);
+            TalreTec.CodeEnchanter.Executable.Program.ProcessCLR(arg);
         }
 
         public static int Main2(string arg)

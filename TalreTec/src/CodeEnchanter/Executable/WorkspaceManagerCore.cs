@@ -77,13 +77,13 @@ namespace TalreTec.CodeEnchanter.Executable
             error = null;
             var options = new AnalyzerManagerOptions { LogWriter = logger };
             ELogger.Log(ELogger.Level.Info, "Buildalyzer create 1");
-            var manager1 = new AnalyzerManager(solutionPath, options);
-            var projectFile1 = manager1.Projects.First().Value.ProjectFile.Path;
-            var projectFile = GetUniqueFilename(projectFile1);
+            var solutionManager = new AnalyzerManager(solutionPath, options);
+            var unityProjectFile = solutionManager.Projects.First().Value.ProjectFile.Path;
+            var projectFile = GetUniqueFilename(unityProjectFile);
             ELogger.Log(ELogger.Level.Info, "Buildalyzer create 2 " + sb.ToString());
-            var projx = XDocument.Load(projectFile1);
-            Transform(projx);
-            projx.Save(projectFile);
+            var projectXml = XDocument.Load(unityProjectFile);
+            Transform(projectXml);
+            projectXml.Save(projectFile);
             try
             {
                 ELogger.Log(ELogger.Level.Info, "Buildalyzer create 3 " + sb.ToString());
