@@ -30,16 +30,16 @@ public static class AssemblyResolver
 
         private static string GetPublicKeyTokenFromAssembly(Assembly assembly)
         {
-            byte[] ba = assembly.GetName().GetPublicKeyToken();
-            if (ba == null || ba.Length == 0)
+            byte[] token = assembly.GetName().GetPublicKeyToken();
+            if (token == null || token.Length == 0)
             {
                 return "null";
             }
 
             string result = string.Empty;
-            for (int i = 0; i < ba.GetLength(0); i++)
+            for (int i = 0; i < token.GetLength(0); i++)
             {
-                result += string.Format("{0:x2}", ba[i]);
+                result += string.Format("{0:x2}", token[i]);
             }
 
             return result;

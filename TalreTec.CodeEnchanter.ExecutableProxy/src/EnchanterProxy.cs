@@ -23,7 +23,7 @@ namespace TalreTec.CodeEnchanter.ExecutableProxy
         /// <summary>
         /// Load a assembly "dll" form a separate location.
         /// </summary>
-        private const string name = "HolyDomainOfEnchanter";
+        private const string domainName = "HolyDomainOfEnchanter";
 
         /// <summary>
         /// https://stackoverflow.com/questions/39087299/appdomain-createdomain-to-dynamically-load-binaries-fail
@@ -106,13 +106,13 @@ namespace TalreTec.CodeEnchanter.ExecutableProxy
             string configFile = CreateConfigurationFile();
             PrivateLogger.Log("Call configFile " + configFile);
 
-            PrivateLogger.Log("Call name " + name);
+            PrivateLogger.Log("Call name " + domainName);
             PrivateLogger.Log("Call subdir " + subdir);
             PrivateLogger.Log("Call appBase " + appBase);
             AppDomainSetup setup = new AppDomainSetup()
             {
                 ConfigurationFile = configFile,
-                ApplicationName = name,
+                ApplicationName = domainName,
                 PrivateBinPath = subdir,
                 // https://stackoverflow.com/questions/604234/resetting-appdomain-current-domain-applicationbase-to-load-dll-dynamically
                 // -> Directory that will be used by child AppDomain to look for assemblies not in GAC
@@ -128,7 +128,7 @@ namespace TalreTec.CodeEnchanter.ExecutableProxy
             PrivateLogger.Log("Call AppDomain.CreateDomain");
 
             // Create a domain.
-            AppDomain domain = AppDomain.CreateDomain(name, null, setup);
+            AppDomain domain = AppDomain.CreateDomain(domainName, null, setup);
             PrivateLogger.Log("Call domain " + domain.ToString());
             PrivateLogger.Log("Call domain BaseDirectory " + domain.BaseDirectory);
 

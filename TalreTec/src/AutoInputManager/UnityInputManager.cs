@@ -21,12 +21,12 @@ namespace TalreTec.AutoInputManager
         InputManager inputManager;
 
 
-        static CultureInfo myCIintl = new CultureInfo("en-US", false);
+        static CultureInfo usEnglishCulture = new CultureInfo("en-US", false);
 
         public static String KeycodeToConventional(String keycode)
         {
             keycode = Regex.Replace(keycode, "([a-z])([A-Z])", "$1 $2");
-            keycode = keycode.ToLower(myCIintl);
+            keycode = keycode.ToLower(usEnglishCulture);
 
             keycode = Regex.Replace(keycode, "([a-z])([0-9])", "$1 $2");
             keycode = Regex.Replace(keycode, "([0-9])([a-z])", "$1 $2");
